@@ -1,6 +1,5 @@
 namespace CalvoNex.Agent;
 
 using System;
-using CalvoNex.Printing;
 
 public sealed record JobInfo(string JobId, string Status, string Printer, int Pages, int Copies, DateTimeOffset Created, DateTimeOffset? Finished, string? Error, string Origin);

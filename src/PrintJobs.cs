@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Microsoft.Win32;
-using WPrint = Windows.Graphics.Printing;
 
 namespace CalvoNex.Agent;
 

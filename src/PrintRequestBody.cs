@@ -18,3 +18,12 @@ public sealed class PrintRequestBody {
     public int? Dpi { get; set; }
     public string? PrintToFile { get; set; }
 }
+
+public sealed class RawPrintRequestBody {
+    public string? Data { get; set; }
+    public string? Printer { get; set; }
+    public int? Copies { get; set; }
+    public string? JobName { get; set; }
+    public string? Report { get; set; }
+    public string? User { get; set; }
+}

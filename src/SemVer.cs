@@ -9,8 +9,8 @@ public sealed partial record SemVer(int Major, int Minor, int Patch, string? Pre
     /// Digit groups are capped at 6, so int.Parse cannot overflow; build metadata is matched but
     /// never captured.
     /// </summary>
-    [GeneratedRegex(@"^v?(\d{1,6})\.(\d{1,6})\.(\d{1,6})(?:-([0-9A-Za-z][0-9A-Za-z.-]{0,40}))?(?:\+[0-9A-Za-z.-]*)?$")]
-    private static partial Regex Pattern();
+    private static readonly Regex PatternRegex = new(@"^v?(\d{1,6})\.(\d{1,6})\.(\d{1,6})(?:-([0-9A-Za-z][0-9A-Za-z.-]{0,40}))?(?:\+[0-9A-Za-z.-]*)?$");
+    private static Regex Pattern() => PatternRegex;
 
     /// <summary>null when s is not Major.Minor.Patch[-pre] (leading "v" and "+build" metadata are accepted and ignored).</summary>
     public static SemVer? Parse(string? s)
