@@ -185,7 +185,7 @@ public sealed class SettingsForm : Form {
         _checkNow.Click += (_, _) => _ = _updater.CheckAsync(verbose: true);
         // The install runs in the background; the button stays visible only while a manifest is
         // ready.
-        _installNow.Click += (_, _) => _ = _updater.InstallAsync(initiatedByUser: false);
+        _installNow.Click += (_, _) => _ = _updater.InstallAsync(initiatedByUser: true);
         row.Controls.Add(_checkNow);
         row.Controls.Add(_installNow);
         panel.Controls.Add(row);

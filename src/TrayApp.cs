@@ -37,7 +37,7 @@ public sealed class TrayApp : ApplicationContext, IPairPrompt, IUpdateHost {
         _icon.Text = $"CalvoNex Print Agent {Api.Version} (127.0.0.1:{_server.Port})";
         var menu = new ContextMenuStrip();
         menu.Items.Add(new ToolStripMenuItem($"CalvoNex Print Agent {Api.Version}") { Enabled = false });
-        _installItem.Click += (_, _) => _ = _updater.InstallAsync(initiatedByUser: false);
+        _installItem.Click += (_, _) => _ = _updater.InstallAsync(initiatedByUser: true);
         menu.Items.Add(_installItem);
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add("설정…", null, (_, _) => ShowSettings(2));
