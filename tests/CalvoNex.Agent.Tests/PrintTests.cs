@@ -111,6 +111,11 @@ public sealed class PrintTests(Tray tray)
         Assert.Equal((400, "bad_base64"), await Code(PrintRaw(new { data = "not base64!" })));
         Assert.Equal((400, "data_required"), await Code(PrintRaw(new { printer = "Office" })));
         Assert.Equal((404, "printer_not_found"), await Code(PrintRaw(new { data, printer = "Nowhere" })));
+
+        // A spooler call that fails answers 502.
+        Calls.Run("cupsreject", "Office");
+        try { Assert.Equal((502, "print_failed"), await Code(PrintRaw(new { data }))); }
+        finally { Calls.Run("cupsaccept", "Office"); }
     }
 
     static async Task<(int, string)> Code(Task<HttpResponse> res) => ((await res).Status, (await res).Str("error"));
