@@ -14,8 +14,9 @@ fi
 mkdir -p "$here/lib"
 for lib in winspool.drv:-lcups wintrust.dll:; do
   name=${lib%%:*}
-  if [ ! -f "$here/lib/lib$name.so" ] || [ "$here/${name%.*}.c" -nt "$here/lib/lib$name.so" ]; then
-    gcc -shared -fPIC -O2 -o "$here/lib/lib$name.so" "$here/${name%.*}.c" ${lib#*:}
+  so=$here/lib/lib$name.so
+  if [ ! -f "$so" ] || [ "$here/${name%.*}.c" -nt "$so" ] || [ "$here/utf16.h" -nt "$so" ]; then
+    gcc -shared -fPIC -O2 -o "$so" "$here/${name%.*}.c" ${lib#*:}
   fi
 done
 "$here/printers.sh"

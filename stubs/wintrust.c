@@ -8,6 +8,7 @@
 #include <string.h>
 #include <sys/wait.h>
 #include <unistd.h>
+#include "utf16.h"
 
 #define TRUST_E_NOSIGNATURE ((int32_t)0x800B0100)
 #define TRUST_E_BAD_DIGEST ((int32_t)0x80096010)
@@ -23,24 +24,6 @@ typedef struct {
     uint32_t dwStateAction; void *hWVTStateData, *pwszURLReference;
     uint32_t dwProvFlags, dwUIContext; void *pSignatureSettings;
 } WINTRUST_DATA;
-
-/* UTF-16 to UTF-8 (surrogate pairs too). */
-static char *utf8(const uint16_t *s) {
-    size_t n = 0;
-    while (s[n]) n++;
-    char *out = malloc(n * 3 + 1), *o = out;
-    for (size_t i = 0; i < n; i++) {
-        uint32_t c = s[i];
-        if (c >= 0xD800 && c < 0xDC00 && i + 1 < n && s[i + 1] >= 0xDC00 && s[i + 1] < 0xE000)
-            c = 0x10000 + ((c - 0xD800) << 10) + (s[++i] - 0xDC00);
-        if (c < 0x80) *o++ = c;
-        else if (c < 0x800) { *o++ = 0xC0 | c >> 6; *o++ = 0x80 | (c & 0x3F); }
-        else if (c < 0x10000) { *o++ = 0xE0 | c >> 12; *o++ = 0x80 | (c >> 6 & 0x3F); *o++ = 0x80 | (c & 0x3F); }
-        else { *o++ = 0xF0 | c >> 18; *o++ = 0x80 | (c >> 12 & 0x3F); *o++ = 0x80 | (c >> 6 & 0x3F); *o++ = 0x80 | (c & 0x3F); }
-    }
-    *o = 0;
-    return out;
-}
 
 int32_t WinVerifyTrust(void *hwnd, void *action, WINTRUST_DATA *data) {
     (void)hwnd; (void)action;
