@@ -74,7 +74,7 @@ namespace Windows.Storage.Streams
     public sealed class DataReader : IDisposable
     {
         private Stream? _stream;
-        private byte[] _loaded = [];
+        private readonly MemoryStream _loaded = new();
         public DataReader(Stream stream) => _stream = stream;
 
         /// <summary>Reads up to count bytes from the stream and returns how many came.</summary>
@@ -83,15 +83,17 @@ namespace Windows.Storage.Streams
             var buf = new byte[count];
             int got = 0, n;
             while (got < buf.Length && (n = _stream!.Read(buf, got, buf.Length - got)) > 0) got += n;
-            _loaded = _loaded.Concat(buf.Take(got)).ToArray();
+            long next = _loaded.Position;
+            _loaded.Seek(0, SeekOrigin.End);
+            _loaded.Write(buf, 0, got);
+            _loaded.Position = next;
             return Task.FromResult((uint)got);
         }
 
         public void ReadBytes(byte[] value)
         {
-            if (value.Length > _loaded.Length) throw new InvalidOperationException("The loaded data is shorter than the buffer.");
-            Array.Copy(_loaded, value, value.Length);
-            _loaded = _loaded.Skip(value.Length).ToArray();
+            if (_loaded.Length - _loaded.Position < value.Length) throw new InvalidOperationException("The loaded data is shorter than the buffer.");
+            _loaded.Read(value, 0, value.Length);
         }
 
         public void Dispose() => _stream = null;
