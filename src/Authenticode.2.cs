@@ -53,21 +53,23 @@ public static class Authenticode
             return new Result(false, $"서명이 유효하지 않습니다: 0x{hr:X8} {Describe(hr)}", null);
 
         string subject;
+        string[] names;
         try
         {
             // Reads the signer certificate from the file's signature; it runs only after
             // WinVerifyTrust accepted the file.
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             subject = cert.Subject;
+            names = cert.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines).Split('\r', '\n');
         }
         catch (Exception ex)
         {
             return new Result(false, "서명자 인증서를 읽지 못했습니다: " + ex.Message, null);
         }
 
-        // Ordinal substring test on the full subject name, so the publisher text may appear in any
-        // part of the DN.
-        if (!subject.Contains(requiredSubject, StringComparison.Ordinal))
+        // The publisher must be the whole value of a common name (CN) in the subject, compared
+        // ordinally.
+        if (!names.Contains("CN=" + requiredSubject, StringComparer.Ordinal))
             return new Result(false, $"서명자가 {requiredSubject} 가 아닙니다: {subject}", subject);
 
         return new Result(true, "서명 확인" + note, subject);

@@ -1,6 +1,6 @@
 /*
- * Checks a file's Authenticode signature through WinVerifyTrust, then requires the signing
- * certificate's subject to contain a given publisher text. Verify first calls WinVerify with
+ * Checks a file's Authenticode signature through WinVerifyTrust, then requires a common name (CN)
+ * of the signing certificate's subject to be exactly a given publisher name. Verify first calls WinVerify with
  * revocation checking and retries without it only when revocation status could not be determined.
  * Any nonzero result becomes a failure that carries its hex code and a short description.
  * WinVerify builds the native structures in unmanaged memory for each call and frees them
@@ -43,8 +43,7 @@ public static class Authenticode
     private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
 
     /// <summary>
-    /// Default text Verify demands in the signer subject; it is matched against the whole subject
-    /// string.
+    /// Default name Verify demands as a common name (CN) of the signer subject, matched whole.
     /// </summary>
     public const string Publisher = "Northwind Software Inc.";
 
@@ -75,20 +74,22 @@ public static class Authenticode
             return new Result(false, $"서명이 유효하지 않습니다: 0x{hr:X8} {Describe(hr)}", null);
 
         string subject;
+        string[] names;
         try
         {
             // WinVerifyTrust does not return the signer, so the certificate is read from the file
             // separately, and only after the signature passed.
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(path));
             subject = cert.Subject;
+            names = cert.SubjectName.Decode(X500DistinguishedNameFlags.UseNewLines).Split('\r', '\n');
         }
         catch (Exception ex)
         {
             return new Result(false, $"서명자 인증서를 읽지 못했습니다: {ex.Message}", null);
         }
 
-        // Ordinal, case-sensitive substring test against the full distinguished name.
-        if (!subject.Contains(requiredSubject, StringComparison.Ordinal))
+        // Ordinal, case-sensitive test of each attribute: one must be exactly CN=<requiredSubject>.
+        if (!names.Contains("CN=" + requiredSubject, StringComparer.Ordinal))
             return new Result(false, $"서명자가 {requiredSubject} 가 아닙니다: {subject}", subject);
         return new Result(true, $"서명 확인{note}", subject);
     }

@@ -200,10 +200,11 @@ public sealed class Api
         {
             // An empty body is treated as "{}", so pairing without a body is allowed and claimed
             // stays null.
-            claimed = JsonDocument.Parse(req.Body.Length == 0 ? "{}"u8.ToArray() : req.Body)
-                .RootElement.TryGetProperty("origin", out var o) ? o.GetString() : null;
+            using var doc = JsonDocument.Parse(req.Body.Length == 0 ? "{}"u8.ToArray() : req.Body);
+            claimed = doc.RootElement.TryGetProperty("origin", out var o) ? o.GetString() : null;
         }
-        catch (JsonException) { return Error(400, "bad_json", "JSON 이 잘못됐습니다."); }
+        // InvalidOperationException: the body is not an object, or its origin is not a string.
+        catch (Exception e) when (e is JsonException or InvalidOperationException) { return Error(400, "bad_json", "JSON 이 잘못됐습니다."); }
 
         if (origin is null) return Error(403, "origin_required", "Origin 헤더가 필요합니다.");
         // A body origin is optional, but when given it must normalize to the same value as the
@@ -216,13 +217,15 @@ public sealed class Api
             return Error(403, "denied", "사용자가 이 사이트의 인쇄를 거부했습니다. 잠시 후 다시 시도하세요.");
 
         // Only one site may have a prompt open at a time; the same site joins its own pending
-        // prompt.
-        if (_pending.Count > 0 && !_pending.ContainsKey(origin))
-            return Error(429, "busy", "다른 사이트의 허용 요청을 기다리는 중입니다.");
-
-        // GetOrAdd hands every concurrent caller for this origin the same Task, so one dialog
-        // answers them all.
-        var ask = _pending.GetOrAdd(origin, o => _prompt.AskAsync(o, PairTimeout));
+        // prompt. The lock makes the check and the add one step, so GetOrAdd runs its factory once
+        // and hands every concurrent caller for this origin the same Task: one dialog answers all.
+        Task<bool> ask;
+        lock (_pending)
+        {
+            if (_pending.Count > 0 && !_pending.ContainsKey(origin))
+                return Error(429, "busy", "다른 사이트의 허용 요청을 기다리는 중입니다.");
+            ask = _pending.GetOrAdd(origin, o => _prompt.AskAsync(o, PairTimeout));
+        }
         bool ok;
         try { ok = await ask; }
         finally { _pending.TryRemove(origin, out _); }
@@ -310,9 +313,8 @@ public sealed class Api
             PrintLog.Append(Entry("failed", 0, "printer_not_found"));
             return Error(404, "printer_not_found", $"프린터를 찾을 수 없습니다: {printer ?? "(기본 프린터 없음)"}");
         }
-        // The || binds inside the ?? operand, so this reads b.BlockVirtual ?? (false ||
-        // cfg.AlwaysBlockVirtual): an explicit request value wins over the config.
-        if ((b.BlockVirtual ?? false || cfg.AlwaysBlockVirtual) && Printers.IsVirtual(printer))
+        // Either the request flag or the always-block setting blocks a virtual printer.
+        if ((b.BlockVirtual == true || cfg.AlwaysBlockVirtual) && Printers.IsVirtual(printer))
         {
             PrintLog.Append(Entry("blocked", 0, "virtual_printer_blocked"));
             return Error(403, "virtual_printer_blocked", $"가상 프린터로는 인쇄할 수 없습니다: {printer}");

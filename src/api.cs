@@ -247,7 +247,8 @@ public sealed class Api
                 if (doc.RootElement.TryGetProperty("origin", out var o)) bodyOrigin = o.GetString();
             }
         }
-        catch (JsonException) { return Error(400, "bad_json", "JSON 이 잘못됐습니다."); }
+        // InvalidOperationException: the body is not an object, or its origin is not a string.
+        catch (Exception e) when (e is JsonException or InvalidOperationException) { return Error(400, "bad_json", "JSON 이 잘못됐습니다."); }
 
         if (origin is null)
             return Error(403, "origin_required", "Origin 헤더가 필요합니다.");
@@ -261,12 +262,16 @@ public sealed class Api
             return Error(403, "denied", "사용자가 이 사이트의 인쇄를 거부했습니다. 잠시 후 다시 시도하세요.");
 
         // 한 번에 한 사이트의 확인 창만 — 다른 사이트의 대기를 가로채지 않게 한다.
-        if (_pending.Count > 0 && !_pending.ContainsKey(origin))
-            return Error(429, "busy", "다른 사이트의 허용 요청을 기다리는 중입니다.");
         // A second request from the same origin while its prompt is open gets the same task, and
-        // so the same answer, instead of another window. Requests from other origins were already
-        // turned away with 429 just above.
-        var task = _pending.GetOrAdd(origin, _ => _prompt.AskAsync(origin, PairTimeout));
+        // so the same answer, instead of another window. The lock makes the check and the add one
+        // step, so two requests at the same moment cannot both open a window.
+        Task<bool> task;
+        lock (_pending)
+        {
+            if (_pending.Count > 0 && !_pending.ContainsKey(origin))
+                return Error(429, "busy", "다른 사이트의 허용 요청을 기다리는 중입니다.");
+            task = _pending.GetOrAdd(origin, _ => _prompt.AskAsync(origin, PairTimeout));
+        }
         bool approved;
         // The entry is removed whether the prompt returns or throws, so the next pair request asks
         // the user again.

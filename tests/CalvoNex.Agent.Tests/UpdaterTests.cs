@@ -16,7 +16,7 @@ sealed class Host : IUpdateHost
 public sealed class UpdaterTests : IDisposable
 {
     static readonly string Work = Path.Combine(AppPaths.Dir, "update-test");
-    static readonly Lazy<(byte[] Signed, byte[] Unsigned, byte[] OtherSigner)> Installers = new(MakeInstallers);
+    static readonly Lazy<(byte[] Signed, byte[] Unsigned, byte[] OtherSigner, byte[] LongerName)> Installers = new(MakeInstallers);
     // One file server for the run: a closed loopback port stays taken for a while under Mono.
     static readonly Dictionary<string, byte[]> Files = [];
     static readonly Lazy<HttpServer> Server = new(() =>
@@ -37,20 +37,20 @@ public sealed class UpdaterTests : IDisposable
 
     /// <summary>A small installer that writes its arguments beside itself, signed by a self-made
     /// certificate for the agent's publisher, and trusted through WINTRUST_CAFILE.</summary>
-    static (byte[], byte[], byte[]) MakeInstallers()
+    static (byte[], byte[], byte[], byte[]) MakeInstallers()
     {
         Directory.CreateDirectory(Work);
         string F(string name) => Path.Combine(Work, name);
         File.WriteAllText(F("setup.cs"), "class S { static void Main(string[] a) { System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, \"ran.txt\"), string.Join(\" \", a)); } }");
         Calls.Run("mcs", $"-out:{F("setup.exe")} {F("setup.cs")}");
-        foreach (var (name, cn) in new[] { ("good", Authenticode.Publisher), ("other", "Contoso Ltd.") })
+        foreach (var (name, cn) in new[] { ("good", Authenticode.Publisher), ("other", "Contoso Ltd."), ("longer", Authenticode.Publisher + " Labs") })
         {
             Calls.Run("openssl", $"req -x509 -newkey rsa:2048 -nodes -days 2 -subj \"/CN={cn}\" -addext extendedKeyUsage=codeSigning -keyout {F(name + ".key")} -out {F(name + ".pem")}");
             Calls.Run("osslsigncode", $"sign -certs {F(name + ".pem")} -key {F(name + ".key")} -in {F("setup.exe")} -out {F(name + ".exe")}");
         }
-        File.WriteAllText(F("ca.pem"), File.ReadAllText(F("good.pem")) + File.ReadAllText(F("other.pem")));
+        File.WriteAllText(F("ca.pem"), File.ReadAllText(F("good.pem")) + File.ReadAllText(F("other.pem")) + File.ReadAllText(F("longer.pem")));
         Environment.SetEnvironmentVariable("WINTRUST_CAFILE", F("ca.pem"));
-        return (File.ReadAllBytes(F("good.exe")), File.ReadAllBytes(F("setup.exe")), File.ReadAllBytes(F("other.exe")));
+        return (File.ReadAllBytes(F("good.exe")), File.ReadAllBytes(F("setup.exe")), File.ReadAllBytes(F("other.exe")), File.ReadAllBytes(F("longer.exe")));
     }
 
     Updater Serve(string version, byte[] installer, long? size = null, string? sha = null, string? minVersion = null)
@@ -105,16 +105,17 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Theory]
-    [InlineData("size"), InlineData("sha256"), InlineData("unsigned"), InlineData("signer")]
+    [InlineData("size"), InlineData("sha256"), InlineData("unsigned"), InlineData("signer"), InlineData("longer signer name")]
     public async Task A_download_that_fails_a_check_is_deleted_logged_and_held_back(string fault)
     {
-        var (signed, unsigned, other) = Installers.Value;
+        var (signed, unsigned, other, longer) = Installers.Value;
         var u = fault switch
         {
             "size" => Serve("1.4.0", signed, size: signed.Length + 1),
             "sha256" => Serve("1.4.0", signed, sha: new string('0', 64)),
             "unsigned" => Serve("1.4.0", unsigned),
-            _ => Serve("1.4.0", other),
+            "signer" => Serve("1.4.0", other),
+            _ => Serve("1.4.0", longer),
         };
         await u.CheckAsync(verbose: false);
 
