@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace CalvoNex.Agent;
 
-/// <summary>로컬 HTTP API. 라우팅과 핸들러만 담는다 (스펙 §3~§4).</summary>
+/// <summary>로컬 HTTP API. 라우팅과 핸들러만 담는다.</summary>
 public sealed class Api
 {
     public const string Name = "CalvoNex Print Agent";
@@ -91,14 +91,14 @@ public sealed class Api
 
     public async Task<HttpResponse> Handle(HttpRequest req)
     {
-        // DNS 리바인딩 방어: 어떤 Host 로 왔든 정식 주소만 받아들인다(스펙 §3.2).
+        // DNS 리바인딩 방어: 어떤 Host 로 왔든 정식 주소만 받아들인다.
         var host = req.Header("host") ?? "";
         // Exact string match including the port, so a Host such as "localhost" without a port or
         // with another port is rejected.
         if (host != $"127.0.0.1:{Port}" && host != $"localhost:{Port}" && host != $"[::1]:{Port}")
             return Error(421, "bad_host", "허용되지 않는 Host 입니다.");
 
-        // Origin 은 '있을 때' 쓰고 '없을 때' 화이트리스트하지 않는다 (스펙 §3.2):
+        // Origin 은 '있을 때' 쓰고 '없을 때' 화이트리스트하지 않는다:
         // Origin 없는 요청은 브라우저만 만들 수 있는데, 브라우저는 교차 출처 POST/OPTIONS 에 항상 Origin 을 붙인다.
         var rawOrigin = req.Header("origin");
         // A header that does not normalize yields null, and then no CORS headers are added below.
@@ -278,7 +278,7 @@ public sealed class Api
 
         if (string.IsNullOrEmpty(b?.Pdf)) return Error(400, "pdf_required", "pdf (base64) 가 필요합니다.");
 
-        // data: URI 접두를 떼고 base64 를 푼다(스펙 §4.2).
+        // data: URI 접두를 떼고 base64 를 푼다.
         byte[] pdf;
         try
         {
@@ -296,7 +296,7 @@ public sealed class Api
             return Error(403, "print_to_file_disabled", "printToFile 은 시험 모드(--allow-print-to-file)에서만 쓸 수 있습니다.");
 
         var cfg = AgentConfig.Current;
-        // 프린터: 요청 → 설정의 기본 → 시스템 기본(스펙 §4.3).
+        // 프린터: 요청 → 설정의 기본 → 시스템 기본.
         var printer = b.Printer ?? cfg.DefaultPrinter ?? Printers.SystemDefault();
         // First 12 hex digits of a new GUID, e.g. "3f2a9c01b7de".
         var jobId = Guid.NewGuid().ToString("N")[..12];

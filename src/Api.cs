@@ -15,10 +15,10 @@ using System.Text.Json;
 namespace CalvoNex.Agent;
 
 /// <summary>
-/// HTTP 서버 M10 — CalvoNex 가 부르는 /v1/* 엔드포인트.
+/// HTTP 서버 — CalvoNex 가 부르는 /v1/* 엔드포인트.
 ///
 /// 토큰 비교가 게이트 — Origin 이 빠지면 403, 토큰이 틀리면 401 로
-/// 인쇄보다 먼저 막는다(M1).
+/// 인쇄보다 먼저 막는다.
 /// </summary>
 public sealed class Api
 {
@@ -36,7 +36,7 @@ public sealed class Api
 
     public int Port { get; set; }
 
-    // --- 활동 게이트 (M10) ---
+    // --- 활동 게이트 ---
     // TCP 연결을 몇 개 점유하나가 아니라 "지금 인쇄 중이냐"로 판정한다.
 
     private static readonly object ActivityGate = new();
@@ -167,7 +167,7 @@ public sealed class Api
         string path = req.Path.TrimEnd('/');
         string? token = req.Header("x-calvonex-token");
 
-        // 상태만이 인증 없이 응답한다(M2) — CalvoNex 가 페어링 전에 설치를 확인
+        // 상태만이 인증 없이 응답한다 — CalvoNex 가 페어링 전에 설치를 확인
         if (req.Method == "GET" && path == "/v1/status")
         {
             var u = Updater.Instance;
@@ -180,7 +180,7 @@ public sealed class Api
                 ["version"]         = Version,
                 ["port"]            = Port,
                 ["paired"]          = AgentConfig.Verify(origin, token),
-                // 상점 CalvoNex 가 "새 버전이 있어요" 를 띄우는 근거(M2 계약)
+                // 상점 CalvoNex 가 "새 버전이 있어요" 를 띄우는 근거
                 ["updateAvailable"] = u?.UpdateAvailable,
                 ["latestVersion"]   = u?.State.LatestVersion,
                 ["outdated"]        = u?.Outdated ?? false,
@@ -364,7 +364,7 @@ public sealed class Api
             return Error(404, "printer_not_found", $"프린터를 찾을 수 없습니다: {printer ?? "(기본 프린터 없음)"}");
         }
 
-        // M5 — 가상 프린터 차단. 요청 플래그나 설정 중 하나라도 켜져 있으면 막는다.
+        // 가상 프린터 차단. 요청 플래그나 설정 중 하나라도 켜져 있으면 막는다.
         if ((body.BlockVirtual == true || cfg.AlwaysBlockVirtual) && Printers.IsVirtual(printer))
         {
             PrintLog.Append(Log("blocked", 0, "virtual_printer_blocked"));

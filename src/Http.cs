@@ -1,6 +1,6 @@
 namespace CalvoNex.Agent;
 
-/// <summary>로컬 HTTP 입출력 모델(스펙 §3). 플랫폼 비의존.</summary>
+/// <summary>로컬 HTTP 입출력 모델. 플랫폼 비의존.</summary>
 public sealed class HttpRequest
 {
     public required string Method { get; init; }
