@@ -70,7 +70,7 @@ internal static class Program
                 // failure.
                 return 2;
             }
-            updateUrl = new Uri("https://updates.example/download/agent-latest.json");
+            updateUrl = new Uri(Updater.DefaultManifestUrl);
             overrideKind = Updater.OverrideKind.None;
         }
 
@@ -94,7 +94,7 @@ internal static class Program
         using var checkEvent = new EventWaitHandle(false, EventResetMode.AutoReset, CheckEventName);
         var showWatcher = ThreadPool.RegisterWaitForSingleObject(
             showEvent,
-            (_, _) => app.ShowSettings(0),   // 0 = explicit, interactive request
+            (_, _) => app.ShowSettings(0),   // 0 = the sites tab
             null, Timeout.Infinite, false);
         var checkWatcher = ThreadPool.RegisterWaitForSingleObject(
             checkEvent,
