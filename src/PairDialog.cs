@@ -41,7 +41,7 @@ public sealed class PairDialog : Form
             Size = new Size(400, 28)
         };
 
-        var origHost = new TextBox
+        var originBox = new TextBox
         {
             Text = origin,
             ReadOnly = true,
@@ -86,7 +86,7 @@ public sealed class PairDialog : Form
             DialogResult = DialogResult.No
         };
 
-        Controls.AddRange([title, origHost, warn, allow, _deny]);
+        Controls.AddRange([title, originBox, warn, allow, _deny]);
         AcceptButton = null; // 기본(Enter) 동작은 거부 — 일부러 지정하지 않음
         // Esc and closing the window both count as a refusal.
         CancelButton = _deny;

@@ -62,8 +62,8 @@ public static class Printers
                 {
                     // Drivers can report the same paper or tray name more than once; duplicates
                     // are dropped and first-seen order is kept.
-                    foreach (PaperSize ps2 in ps.PaperSizes)
-                        if (!papers.Contains(ps2.PaperName)) papers.Add(ps2.PaperName);
+                    foreach (PaperSize paper in ps.PaperSizes)
+                        if (!papers.Contains(paper.PaperName)) papers.Add(paper.PaperName);
                     foreach (PaperSource src in ps.PaperSources)
                         if (!trays.Contains(src.SourceName)) trays.Add(src.SourceName);
                     duplex = ps.CanDuplex;
