@@ -3,20 +3,19 @@ using System.Text.RegularExpressions;
 namespace CalvoNex.Agent;
 
 /// <summary>Enough of semver for manifest comparison: MAJOR.MINOR.PATCH[-prerelease]. No + build, no ranges.</summary>
-public sealed partial record SemVer(int Major, int Minor, int Patch, string? Pre) : IComparable<SemVer>
+public sealed record SemVer(int Major, int Minor, int Patch, string? Pre) : IComparable<SemVer>
 {
     /// <summary>
     /// Digit groups are capped at 6, so int.Parse cannot overflow; build metadata is matched but
     /// never captured.
     /// </summary>
-    private static readonly Regex PatternRegex = new(@"^v?(\d{1,6})\.(\d{1,6})\.(\d{1,6})(?:-([0-9A-Za-z][0-9A-Za-z.-]{0,40}))?(?:\+[0-9A-Za-z.-]*)?$");
-    private static Regex Pattern() => PatternRegex;
+    private static readonly Regex Pattern = new(@"^v?(\d{1,6})\.(\d{1,6})\.(\d{1,6})(?:-([0-9A-Za-z][0-9A-Za-z.-]{0,40}))?(?:\+[0-9A-Za-z.-]*)?$");
 
     /// <summary>null when s is not Major.Minor.Patch[-pre] (leading "v" and "+build" metadata are accepted and ignored).</summary>
     public static SemVer? Parse(string? s)
     {
         if (s is null) return null;
-        var m = Pattern().Match(s.Trim());
+        var m = Pattern.Match(s.Trim());
         if (!m.Success) return null;
         return new SemVer(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value),
                           m.Groups[4].Success ? m.Groups[4].Value : null);
