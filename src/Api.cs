@@ -9,7 +9,6 @@
  * appended to PrintLog.
  */
 using System.Collections.Concurrent;
-using System.Text;
 using System.Text.Json;
 
 namespace CalvoNex.Agent;

@@ -1,6 +1,3 @@
-using System.Text.Json;
-using Microsoft.Win32;
-
 namespace CalvoNex.Agent;
 
 /// <summary>

@@ -1,8 +1,5 @@
 namespace CalvoNex.Agent;
 
-using System.Text.Json;
-using System.Text.Json.Serialization;
-
 public sealed class PrintRequestBody {
     public string? Pdf { get; set; }
     public string? Printer { get; set; }

@@ -1,5 +1,3 @@
-using System.Drawing.Printing;
-
 namespace CalvoNex.Agent;
 
 /// <summary>시스템에 설치된 프린터 정보.</summary>
