@@ -112,7 +112,7 @@ public static class PdfPrinter
                     g.PageUnit = GraphicsUnit.Display;
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                     g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                    // 인쇄 영역은 사용 가능 영역이므로 비인쇄 여백만큼 되돌려 주인다.
+                    // 인쇄 영역은 사용 가능 영역이므로 비인쇄 여백만큼 되돌려 준다.
                     g.TranslateTransform(-e.PageSettings!.HardMarginX, -e.PageSettings.HardMarginY);
                     var s = sizes[page];
                     g.DrawImage(bmp, new RectangleF(0, 0, s.Width, s.Height));
@@ -187,7 +187,7 @@ public static class PdfPrinter
         }
         using var ms = new MemoryStream(bytes);
         using var img = new Bitmap(ms);
-        // PrintDocument 는 이미지의 DPI 로 크기를 정하므로 맞춰 준인다.
+        // PrintDocument 는 이미지의 DPI 로 크기를 정하므로 맞춰 준다.
         var bmp = new Bitmap(img);
         bmp.SetResolution(dpi, dpi);
         return bmp;
